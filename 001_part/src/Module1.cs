@@ -19,7 +19,7 @@ internal class Module1
 		IntPtr intPtr = new IntPtr(dataAddr);
 		Marshal.Copy(intPtr, array, 0, size);
 		MemoryStream stream = new MemoryStream(array, 0, size);
-		SvgDocument result = SvgDocument.Open((Stream)stream);
+		SvgDocument result = SvgDocument.Open<SvgDocument>((Stream)stream);
 		Cursor.Current = Cursors.Default;
 		return result;
 	}

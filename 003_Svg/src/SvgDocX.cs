@@ -59,7 +59,7 @@ namespace Svg
             NameTable nt = new NameTable();
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(nt);
             //Add the XLink namespace because it is used internally by the SVG XmlDocument.
-            nsmgr.AddNamespace("xlink", SvgDocument.XLinkNamespace);
+            nsmgr.AddNamespace("xlink", SvgNamespaces.XLinkNamespace);
 
             // The context predeclares the xlink prefix, so documents that use it without declaring
             // it still parse.
@@ -177,7 +177,7 @@ namespace Svg
             // The stream must be rewound, or Open would start reading at the end of the written
             // data.
             mStream.Position = 0;
-            svgDoc = SvgDocument.Open(mStream);
+            svgDoc = SvgDocument.Open<SvgDocument>(mStream);
 
             return svgDoc;
         }
@@ -466,7 +466,7 @@ namespace Svg
             byte greenPix = (byte)(startColor.G + (mills * (endColor.G - startColor.G) / 1000));
             byte bluPix = (byte)(startColor.B + (mills * (endColor.B - startColor.B) / 1000));
 
-            return Color.FromArgb((byte)255, redPix, greenPix, bluPix);
+            return System.Windows.Media.Color.FromArgb((byte)255, redPix, greenPix, bluPix);
         }
 
         /// <summary>
@@ -481,7 +481,7 @@ namespace Svg
             int nR = nColorRef & 0xFF;
             int nG = (nColorRef >> 8) & 0xFF;
             int nB = (nColorRef >> 16) & 0xFF;
-            Color org = Color.FromRgb((byte)nR, (byte)nG, (byte)nB);
+            Color org = System.Windows.Media.Color.FromRgb((byte)nR, (byte)nG, (byte)nB);
             return org;
         }
 
