@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace PanelHost
 {
@@ -13,7 +14,13 @@ namespace PanelHost
         {
             if (args.Length >= 2 && args[0] == "svg")
                 return SvgHost.Run(args[1], args.Length > 2 ? args[2] : "All Groups", args.Length > 3 ? args[3] : "0000FF");
+            if (args.Length >= 2 && args[0] == "opc")
+            {
+                bool user = args.Length >= 5 && args[2] == "--user";
+                return OpcHost.Run(args[1], user ? args[3] : null, user ? args[4] : null, args.Skip(user ? 5 : 2).ToArray());
+            }
             Console.WriteLine("usage: PanelHost svg FILE [GROUP] [RRGGBB]");
+            Console.WriteLine("       PanelHost opc URL [--user USER PASSWORD] TAG...");
             return 2;
         }
     }
