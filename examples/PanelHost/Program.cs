@@ -19,8 +19,11 @@ namespace PanelHost
                 bool user = args.Length >= 5 && args[2] == "--user";
                 return OpcHost.Run(args[1], user ? args[3] : null, user ? args[4] : null, args.Skip(user ? 5 : 2).ToArray());
             }
+            if (args.Length >= 1 && args[0] == "form")
+                return FormHost.Run(args.Length > 1 ? int.Parse(args[1]) : -1);
             Console.WriteLine("usage: PanelHost svg FILE [GROUP] [RRGGBB]");
             Console.WriteLine("       PanelHost opc URL [--user USER PASSWORD] TAG...");
+            Console.WriteLine("       PanelHost form [INDEX]");
             return 2;
         }
     }
