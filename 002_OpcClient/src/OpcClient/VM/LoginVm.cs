@@ -64,7 +64,7 @@ namespace OPCClient.VM
         void OnSelectClipX(object obj)
         {
             SelectedServer = obj.ToString();
-            OnPropertyChanged("selectedServer");
+            OnPropertyChanged("SelectedServer");
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace OPCClient.VM
             // PropertyVM or a MethodVM, depending on the node class.
             PropertyVM = new PropertyVM();
             ((PropertyVM)PropertyVM).DisplayProperties(s, r);
-            OnPropertyChanged("propertyVM");
+            OnPropertyChanged("PropertyVM");
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace OPCClient.VM
             // type.
             PropertyVM = new MethodVM();
             ((MethodVM)PropertyVM).DisplayMethod(s, r);
-            OnPropertyChanged("propertyVM");
+            OnPropertyChanged("PropertyVM");
         }
 
         /// <summary>

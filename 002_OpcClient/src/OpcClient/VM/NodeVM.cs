@@ -60,7 +60,7 @@ namespace OPCClient.VM
                     break;
                 case NodeClass.Object:
                     t.LoadChildren(s);
-                    OnPropertyChanged("nodes");
+                    OnPropertyChanged("Nodes");
                     break;
                 default:
                     break;
@@ -92,7 +92,7 @@ namespace OPCClient.VM
                 tn.AddNodeToSubscription += OnAddToSubscription;
                 Nodes.Add(tn);
             }
-            OnPropertyChanged("nodes");
+            OnPropertyChanged("Nodes");
         }
 
         void OnAddToSubscription(TreeNode t)
