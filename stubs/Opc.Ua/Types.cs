@@ -1,5 +1,5 @@
 // Stand-in for the OPC UA SDK's built-in types (namespace Opc.Ua): only the members that this
-// project calls. No registry here serves the SDK; see stubs/README in the project's README.
+// project calls, since no registry here serves the SDK. The README names it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
