@@ -78,7 +78,6 @@ namespace Opc.Ua
         public NodeId(string text) { this.text = text.StartsWith("ns=0;") ? text.Substring(5) : text; }
 
         public static implicit operator NodeId(uint value) { return new NodeId(value); }
-        public static implicit operator NodeId(string text) { return new NodeId(text); }
         public override string ToString() { return text; }
         public override bool Equals(object obj) { return obj is NodeId other && other.text == text; }
         public override int GetHashCode() { return text.GetHashCode(); }
