@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Windows.Forms;
 using Opc.Ua;
 
@@ -27,12 +26,8 @@ namespace OpcClient
 			button_OK.Click += (s, e) => m_sServer = listBox_Servers.SelectedItem as string ?? "";
 			try
 			{
-				string url = ConfigurationManager.AppSettings["DiscoveryUrl"] ?? "opc.tcp://localhost:4840";
-				using (DiscoveryClient client = DiscoveryClient.Create(new Uri(url)))
-				{
-					foreach (ApplicationDescription server in client.FindServers(null))
-						listBox_Servers.Items.AddRange(server.DiscoveryUrls.ToArray());
-				}
+				foreach (ApplicationDescription server in InitOpcProvider.FindServers())
+					listBox_Servers.Items.AddRange(server.DiscoveryUrls.ToArray());
 			}
 			catch (Exception e)
 			{

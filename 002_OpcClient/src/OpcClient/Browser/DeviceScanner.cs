@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Threading;
 using Opc.Ua;
 
@@ -29,13 +28,9 @@ namespace OPCClient.Utils
         {
             try
             {
-                string url = ConfigurationManager.AppSettings["DiscoveryUrl"] ?? "opc.tcp://localhost:4840";
-                using (DiscoveryClient client = DiscoveryClient.Create(new Uri(url)))
-                {
-                    foreach (ApplicationDescription server in client.FindServers(null))
-                        foreach (string serverUrl in server.DiscoveryUrls)
-                            OnClipXFind?.Invoke(this, new ClipXListItem(server.ApplicationName?.Text, serverUrl));
-                }
+                foreach (ApplicationDescription server in OpcClient.InitOpcProvider.FindServers())
+                    foreach (string serverUrl in server.DiscoveryUrls)
+                        OnClipXFind?.Invoke(this, new ClipXListItem(server.ApplicationName?.Text, serverUrl));
             }
             catch (Exception e)
             {
