@@ -17,13 +17,8 @@ namespace Opc.Ua.Client
 
     public class NotificationEventArgs : EventArgs
     {
-        public NotificationEventArgs(Subscription subscription, NotificationMessage message)
-        {
-            Subscription = subscription;
-            NotificationMessage = message;
-        }
+        public NotificationEventArgs(NotificationMessage message) { NotificationMessage = message; }
 
-        public Subscription Subscription { get; }
         public NotificationMessage NotificationMessage { get; }
     }
 
@@ -54,7 +49,7 @@ namespace Opc.Ua.Client
 
     /// <summary>A session with a server: Read, Write, Call and Browse go to it, and KeepAlive
     /// reports Bad once it stops answering.</summary>
-    public class Session : IDisposable
+    public class Session
     {
         readonly List<Subscription> subscriptions = new List<Subscription>();
         readonly Timer keepAliveTimer;
@@ -96,9 +91,16 @@ namespace Opc.Ua.Client
             KeepAlive?.Invoke(this, new KeepAliveEventArgs(status));
         }
 
-        internal void Publish(Subscription subscription, List<MonitoredItemNotification> changes)
+        internal void Publish(List<MonitoredItemNotification> changes)
         {
-            Notification?.Invoke(this, new NotificationEventArgs(subscription, new NotificationMessage(changes)));
+            try
+            {
+                Notification?.Invoke(this, new NotificationEventArgs(new NotificationMessage(changes)));
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("Notification handler: " + ex.Message);
+            }
         }
 
         public bool AddSubscription(Subscription subscription)
@@ -168,8 +170,6 @@ namespace Opc.Ua.Client
         }
 
         public StatusCode Close() { return Close(0); }
-
-        public void Dispose() { Close(); }
     }
 
     public static class ClientUtils
@@ -302,7 +302,7 @@ namespace Opc.Ua.Client
                 return;
             }
             if (changes.Count > 0)
-                session.Publish(this, changes);
+                session.Publish(changes);
         }
     }
 }

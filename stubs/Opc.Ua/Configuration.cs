@@ -9,11 +9,9 @@ namespace Opc.Ua
     public class ApplicationConfiguration
     {
         public string ApplicationName { get; set; }
-        public string ApplicationUri { get; set; }
-        public ApplicationType ApplicationType { get; set; }
         public CertificateValidator CertificateValidator { get; set; } = new CertificateValidator();
 
-        /// <summary>Reads ApplicationName, ApplicationUri and ApplicationType from the XML in the stream.</summary>
+        /// <summary>Reads ApplicationName from the XML in the stream.</summary>
         public static ApplicationConfiguration Load(Stream stream, ApplicationType applicationType, Type systemType)
         {
             XElement root = XDocument.Load(stream).Root;
@@ -21,8 +19,6 @@ namespace Opc.Ua
             return new ApplicationConfiguration
             {
                 ApplicationName = value("ApplicationName"),
-                ApplicationUri = value("ApplicationUri"),
-                ApplicationType = value("ApplicationType") != null ? (ApplicationType)Enum.Parse(typeof(ApplicationType), value("ApplicationType").Split('_')[0]) : applicationType,
             };
         }
     }

@@ -16,13 +16,13 @@ namespace Opc.Ua
         Number = 26, Integer = 27, UInteger = 28, Enumeration = 29
     }
 
-    public enum NodeClass { Unspecified = 0, Object = 1, Variable = 2, Method = 4, ObjectType = 8, VariableType = 16, ReferenceType = 32, DataType = 64, View = 128 }
+    public enum NodeClass { Object = 1, Variable = 2, Method = 4 }
 
-    public enum TimestampsToReturn { Source = 0, Server = 1, Both = 2, Neither = 3 }
+    public enum TimestampsToReturn { Both = 2, Neither = 3 }
 
-    public enum BrowseDirection { Forward = 0, Inverse = 1, Both = 2 }
+    public enum BrowseDirection { Forward = 0 }
 
-    public enum ApplicationType { Server = 0, Client = 1, ClientAndServer = 2, DiscoveryServer = 3 }
+    public enum ApplicationType { Client = 1 }
 
     public static class Attributes
     {
@@ -37,7 +37,6 @@ namespace Opc.Ua
     public static class StatusCodes
     {
         public const uint Good = 0;
-        public const uint Uncertain = 0x40000000;
         public const uint Bad = 0x80000000;
         public const uint BadUnexpectedError = 0x80010000;
         public const uint BadCommunicationError = 0x80050000;
@@ -79,8 +78,6 @@ namespace Opc.Ua
 
         public static implicit operator NodeId(uint value) { return new NodeId(value); }
         public override string ToString() { return text; }
-        public override bool Equals(object obj) { return obj is NodeId other && other.text == text; }
-        public override int GetHashCode() { return text.GetHashCode(); }
     }
 
     [Serializable]
@@ -92,7 +89,6 @@ namespace Opc.Ua
         public static implicit operator ExpandedNodeId(NodeId nodeId) { return new ExpandedNodeId(nodeId); }
         public static implicit operator ExpandedNodeId(uint value) { return new ExpandedNodeId(new NodeId(value)); }
         public static explicit operator NodeId(ExpandedNodeId nodeId) { return nodeId?.Id; }
-        public override string ToString() { return Id.ToString(); }
     }
 
     [Serializable]
@@ -100,7 +96,6 @@ namespace Opc.Ua
     {
         public LocalizedText(string text) { Text = text; }
         public string Text { get; }
-        public override string ToString() { return Text; }
     }
 
     [Serializable]
@@ -108,7 +103,6 @@ namespace Opc.Ua
     {
         public Variant(object value) { Value = value; }
         public object Value { get; }
-        public override string ToString() { return Value?.ToString(); }
     }
 
     /// <summary>A value with its status and timestamps.</summary>
@@ -195,13 +189,11 @@ namespace Opc.Ua
         public ServiceResult(StatusCode code) { StatusCode = code; }
         public StatusCode StatusCode { get; }
         public static bool IsBad(ServiceResult result) { return result != null && StatusCode.IsBad(result.StatusCode); }
-        public override string ToString() { return StatusCode.ToString(); }
     }
 
     public class ServiceResultException : Exception
     {
-        public ServiceResultException(uint code, string message) : base(message) { StatusCode = code; }
-        public uint StatusCode { get; }
+        public ServiceResultException(uint code, string message) : base(new StatusCode(code) + ": " + message) { }
     }
 
     public class ReadValueId

@@ -30,7 +30,7 @@ namespace OPCClient.Utils
             {
                 foreach (ApplicationDescription server in OpcClient.InitOpcProvider.FindServers())
                     foreach (string serverUrl in server.DiscoveryUrls)
-                        OnClipXFind?.Invoke(this, new ClipXListItem(server.ApplicationName?.Text, serverUrl));
+                        OnClipXFind?.Invoke(this, new ClipXListItem(serverUrl));
             }
             catch (Exception e)
             {
@@ -47,17 +47,14 @@ namespace OPCClient.Utils
         public const int LifeTime = 5000;
         readonly Timer timer;
 
-        public ClipXListItem(string name, string url)
+        public ClipXListItem(string url)
         {
-            Name = name;
             Url = url;
             Address = new Uri(url).Host;
             timer = new Timer(o => OnLifeTimeElapsed?.Invoke(this), null, LifeTime, Timeout.Infinite);
         }
 
         public event Action<ClipXListItem> OnLifeTimeElapsed;
-
-        public string Name { get; private set; }
 
         /// <summary>The OPC URL of the device.</summary>
         public string Url { get; private set; }

@@ -44,8 +44,8 @@ namespace OPCClient
             foreach (var s in series)
             {
                 s.XValueType = ChartValueType.DateTime;
-                Series.Add(s);
                 Chart.Series.Add(s);
+                Series.Add(s);
             }
             if (update)
                 UpdateChart();
