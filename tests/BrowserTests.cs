@@ -80,9 +80,9 @@ public class BrowserTests
         ClipXListItem item = null;
         scanner.OnClipXFind += (sender, e) =>
         {
-            if (item == null)
+            // Scans may overlap: only the first item found is kept, the later finds restart it.
+            if (Interlocked.CompareExchange(ref item, e, null) == null)
             {
-                item = e;
                 e.OnLifeTimeElapsed += i => elapsed.Set();
                 found.Set();
             }
@@ -90,17 +90,21 @@ public class BrowserTests
                 item.Restart();
         };
         scanner.StartScanning();
+        bool running = true;
         try
         {
             Assert.True(found.Wait(5000));
             Assert.Equal("localhost", item.Address);
             Assert.False(elapsed.Wait(ClipXListItem.LifeTime + 2000));
             device.Stop();
+            running = false;
             Assert.True(elapsed.Wait(ClipXListItem.LifeTime + 2000));
         }
         finally
         {
             scanner.StopScanning();
+            if (running)
+                device.Stop();
         }
     }
 }

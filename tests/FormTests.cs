@@ -142,6 +142,13 @@ public class FormTests
         form.Controls.AddRange(new Control[] { label, button, bar, rtb });
         form.Show();
         int uiThread = Thread.CurrentThread.ManagedThreadId, found = 0;
+        // The thread that each change ran on, recorded by the controls' change events.
+        var changes = new System.Collections.Concurrent.ConcurrentQueue<Tuple<string, int>>();
+        EventHandler record(string what) => (s, e) => changes.Enqueue(Tuple.Create(what, Thread.CurrentThread.ManagedThreadId));
+        label.TextChanged += record("label");
+        button.EnabledChanged += record("button");
+        bar.Invalidated += (s, e) => record("bar")(s, e);
+        rtb.TextChanged += record("rich text");
         var worker = Task.Run(() =>
         {
             Assert.NotEqual(uiThread, Thread.CurrentThread.ManagedThreadId);
@@ -156,9 +163,13 @@ public class FormTests
             ThreadCrossingHandle.CloseForm(form);
             ThreadCrossingHandle.DisposeFormThreadSafe(form);
         });
-        while (!worker.IsCompleted)
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!worker.IsCompleted && DateTime.UtcNow < deadline)
             Application.DoEvents();
+        Assert.True(worker.IsCompleted, "the worker's updates did not finish within 30 s");
         worker.GetAwaiter().GetResult();
+        Assert.Equal(new[] { "bar", "button", "label", "rich text" }, changes.Select(c => c.Item1).Distinct().OrderBy(c => c));
+        Assert.All(changes, c => Assert.Equal(uiThread, c.Item2));
         Assert.Equal("ready", label.Text);
         Assert.False(button.Enabled);
         Assert.Equal(new[] { 2, 10, 1, 6 }, new[] { bar.Minimum, bar.Maximum, bar.Step, bar.Value });

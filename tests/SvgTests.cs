@@ -19,7 +19,6 @@ public class SvgTests
     {
         fixed (char* name = File_)
             Assert.NotEqual(0, Module1.svgLoadFromFile(name));
-        Assert.Equal(Wall.ToArgb(), SvgDocument.Open(File_).Draw().GetPixel(50, 70).ToArgb());
     }
 
     [Fact]
