@@ -147,7 +147,7 @@ public class FormTests
         EventHandler record(string what) => (s, e) => changes.Enqueue(Tuple.Create(what, Thread.CurrentThread.ManagedThreadId));
         label.TextChanged += record("label");
         button.EnabledChanged += record("button");
-        bar.Invalidated += (s, e) => record("bar")(s, e);
+        bar.Invalidated += record("bar").Invoke;
         rtb.TextChanged += record("rich text");
         var worker = Task.Run(() =>
         {
