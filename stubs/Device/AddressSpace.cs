@@ -38,8 +38,8 @@ namespace UaDevice
             Node objects = AddNode(null, "i=85", "Objects", NodeClass.Object, null);
             Node device = AddNode(objects, DeviceId, "Device", NodeClass.Object, null);
             object[] values = { true, (sbyte)-5, (short)-300, (ushort)300, -70000, 70000u, -5000000000L, 5000000000UL, 1.5f, 2.25, "hello",
-                new float[] { 0.5f, 1.5f, 2.5f, 3.5f }, new int[] { 10, 20, 30, 40 }, 0u };
-            string[] names = { "Boolean", "SByte", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Float", "Double", "String", "FloatArray", "Int32Array", "Counter" };
+                new float[] { 0.5f, 1.5f, 2.5f, 3.5f }, new int[] { 10, 20, 30, 40 }, new bool[] { false, false, true, false }, 0u };
+            string[] names = { "Boolean", "SByte", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Float", "Double", "String", "FloatArray", "Int32Array", "BooleanArray", "Counter" };
             for (int i = 0; i < names.Length; i++)
                 AddNode(device, DeviceId + "." + names[i], names[i], NodeClass.Variable, values[i]);
             Node add = AddNode(device, AddId, "Add", NodeClass.Method, null);

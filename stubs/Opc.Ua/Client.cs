@@ -53,21 +53,31 @@ namespace Opc.Ua.Client
     {
         readonly List<Subscription> subscriptions = new List<Subscription>();
         readonly Timer keepAliveTimer;
-        internal readonly IServerLink Link;
+        readonly string url;
+        readonly UserIdentity identity;
+        internal IServerLink Link;
 
-        Session(IServerLink link)
+        Session(string url, UserIdentity identity)
         {
-            Link = link;
+            this.url = url;
+            this.identity = identity;
+            Reconnect();
             keepAliveTimer = new Timer(OnKeepAlive, null, KeepAliveInterval, KeepAliveInterval);
         }
 
         public static Session Create(ApplicationConfiguration configuration, ConfiguredEndpoint endpoint, bool updateBeforeConnect, bool checkDomain,
             string sessionName, uint sessionTimeout, UserIdentity identity, IList<string> preferredLocales)
         {
-            IServerLink link = ServerLink.Connect(endpoint.Description.EndpointUrl);
+            return new Session(endpoint.Description.EndpointUrl, identity);
+        }
+
+        /// <summary>Connects to the server again and activates the session there.</summary>
+        public void Reconnect()
+        {
+            IServerLink link = ServerLink.Connect(url);
             if (!link.ActivateSession(identity?.UserName, identity?.Password))
                 throw new ServiceResultException(StatusCodes.BadIdentityTokenRejected, "The server rejected the user identity.");
-            return new Session(link);
+            Link = link;
         }
 
         public const int KeepAliveInterval = 1000;
@@ -181,11 +191,33 @@ namespace Opc.Ua.Client
         }
     }
 
-    /// <summary>Reconnects a session; the stand-in never starts one.</summary>
+    /// <summary>Reconnects a session: tries every reconnect period (ms) until the server answers
+    /// again, then calls back.</summary>
     public class SessionReconnectHandler : IDisposable
     {
+        Timer timer;
+
         public Session Session { get; set; }
-        public void Dispose() { }
+
+        public void BeginReconnect(Session session, int reconnectPeriod, EventHandler callback)
+        {
+            timer = new Timer(_ =>
+            {
+                try
+                {
+                    session.Reconnect();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                Dispose();
+                Session = session;
+                callback(this, EventArgs.Empty);
+            }, null, reconnectPeriod, reconnectPeriod);
+        }
+
+        public void Dispose() { timer?.Dispose(); }
     }
 
     public class MonitoredItemStatus

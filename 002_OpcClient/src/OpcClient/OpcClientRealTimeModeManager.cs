@@ -141,14 +141,17 @@ namespace OpcClient
             catch (System.Exception e)
             {
                 Console.WriteLine(e.Message);
-                for (int i = 0; i < iRequestCount; i++)
+                for (int i = 0; i < requests.Count; i++)
                 {
                     PanelExpressRequestUnit unit = requests[i];
                     Marshal.WriteInt32(unit.pStatusCode, -9999);
                 }
 
-                PanelExpressRequestUnit unit1 = requests[0];
-                NotifyPanelExpress(unit1.pBuf, 2, -1, pCaller);
+                if (requests.Count > 0)
+                {
+                    PanelExpressRequestUnit unit1 = requests[0];
+                    NotifyPanelExpress(unit1.pBuf, 2, -1, pCaller);
+                }
 
                 return -1;
             }
@@ -172,6 +175,15 @@ namespace OpcClient
         {
             int iErrorCode = 0;
             List<PanelExpressRequestUnit> requests = new List<PanelExpressRequestUnit>();
+
+            if (iRequestCount > 1)
+            {
+                // Each request is written on its own, so every one gets its status.
+                int iResult = 1;
+                for (int idx = 0; idx < iRequestCount; idx++)
+                    iResult = Math.Min(iResult, WriteTagsNeedsReadBackFirstIfArray(IntPtr.Add(pRequests, idx * IntPtr.Size), 1, pCaller, pCallback));
+                return iResult;
+            }
 
             try
             {
@@ -254,9 +266,12 @@ namespace OpcClient
             catch (System.Exception e)
             {
                 Console.WriteLine(e.Message);
-                PanelExpressRequestUnit unit = requests[0];
-                Marshal.WriteInt32(unit.pStatusCode, -9999);
-                NotifyPanelExpress(unit.pBuf, 2, -1, pCaller);
+                if (requests.Count > 0)
+                {
+                    PanelExpressRequestUnit unit = requests[0];
+                    Marshal.WriteInt32(unit.pStatusCode, -9999);
+                    NotifyPanelExpress(unit.pBuf, 2, -1, pCaller);
+                }
                 return -1;
             }
         }
@@ -286,7 +301,12 @@ namespace OpcClient
                     PanelExpressRequestUnit request = requests[i];
                     WriteValue valueToWrite = BuildWriteValue(request, ref iErrorCode);
                     if (valueToWrite == null)
+                    {
+                        // Nothing of the batch is written.
+                        foreach (PanelExpressRequestUnit unit in requests)
+                            Marshal.WriteInt32(unit.pStatusCode, -1);
                         return 0;
+                    }
                     valuesToWrite.Add(valueToWrite);
                 }
                 
@@ -331,7 +351,7 @@ namespace OpcClient
             catch (System.Exception e)
             {
                 Console.WriteLine(e.Message);
-                for (int i = 0; i < iRequestCount; i++)
+                for (int i = 0; i < requests.Count; i++)
                 {
                     PanelExpressRequestUnit unit = requests[i];
                     Marshal.WriteInt32(unit.pStatusCode, -9999);
@@ -352,7 +372,7 @@ namespace OpcClient
                 throw new ArgumentNullException("m_configuration");
             }
 
-            EndpointDescription selEndpoint = ClientUtils.SelectEndpoint(m_application.ApplicationConfiguration, m_sServerAddress, m_bUseSecurity);
+            EndpointDescription selEndpoint = ClientUtils.SelectEndpoint(m_application.ApplicationConfiguration, m_sServerAddress, m_bUseSecurity || m_UsrId != null);
             EndpointConfiguration endpointConfiguration = EndpointConfiguration.Create(m_application.ApplicationConfiguration);
             ConfiguredEndpoint endpoint = new ConfiguredEndpoint(null, selEndpoint, endpointConfiguration);
 
@@ -421,7 +441,7 @@ namespace OpcClient
                     return;
                 }
 
-                // close the session on communication error.
+                // reconnect the session on communication error.
                 if (ServiceResult.IsBad(e.Status))
                 {
                     m_bConnectedOnce = false;
@@ -433,7 +453,8 @@ namespace OpcClient
 
                     if (m_reconnectHandler == null)
                     {
-                        CloseSession();
+                        m_reconnectHandler = new SessionReconnectHandler();
+                        m_reconnectHandler.BeginReconnect(m_session, m_reconnectPeriod, Server_ReconnectComplete);
                         m_bConnectedOnce = false;
                     }
                     return;
@@ -608,15 +629,15 @@ namespace OpcClient
                             if (objValue2Write.GetType() == typeof(Matrix))
                             {
                                 Matrix obj = (Matrix)objValue2Write;
-                                byte[] bArr = obj.Elements as byte[];
+                                byte[] bArr = Array.ConvertAll<bool, byte>(obj.Elements as bool[], new Converter<bool, byte>(Bool2Byte));
                                 Marshal.Copy(request.pBuf, bArr, iStartingIdx, iNumOfElement);
-                                return bArr;
+                                return Array.ConvertAll<byte, bool>(bArr, new Converter<byte, bool>(Byte2Bool));
                             }
                             else
                             {
-                                byte[] bArr = objValue2Write as byte[];
+                                byte[] bArr = Array.ConvertAll<bool, byte>(objValue2Write as bool[], new Converter<bool, byte>(Bool2Byte));
                                 Marshal.Copy(request.pBuf, bArr, iStartingIdx, iNumOfElement);
-                                return bArr;
+                                return Array.ConvertAll<byte, bool>(bArr, new Converter<byte, bool>(Byte2Bool));
                             }
                         }
 
@@ -860,7 +881,7 @@ namespace OpcClient
                             {
                                 string LOB = Marshal.PtrToStringUni(request.pBuf, request.strLength);
 
-                                return LOB + '\0';
+                                return LOB;
                             }
 
                             if (objValue2Write != null)
@@ -884,7 +905,7 @@ namespace OpcClient
                                             if (request.strLength > 0 && i == request.arrayStartIdx0)
                                             {
                                                 string strValue = Marshal.PtrToStringUni(request.pBuf, request.strLength);
-                                                aString[i] = strValue + '\0';
+                                                aString[i] = strValue;
                                                 return aString;
                                             }
                                         }
@@ -1023,12 +1044,12 @@ namespace OpcClient
                             if (objValue2Write.GetType() == typeof(Matrix))
                             {
                                 Matrix obj = (Matrix)objValue2Write;
-                                byte[] boolvalue = obj.Elements as byte[];
+                                byte[] boolvalue = Array.ConvertAll<bool, byte>(obj.Elements as bool[], new Converter<bool, byte>(Bool2Byte));
                                 Marshal.Copy(boolvalue, iStartingIdx, request.pBuf, iNumOfElement);
                             }
                             else
                             {
-                                byte[] boolvalue = objValue2Write as byte[];
+                                byte[] boolvalue = Array.ConvertAll<bool, byte>(objValue2Write as bool[], new Converter<bool, byte>(Bool2Byte));
                                 Marshal.Copy(boolvalue, iStartingIdx, request.pBuf, iNumOfElement);
                             }
                         }
@@ -1347,7 +1368,7 @@ namespace OpcClient
                                         {
                                             if (i == request.arrayStartIdx0)
                                             {
-                                                char[] ss = aString[i].ToCharArray();
+                                                char[] ss = (aString[i] + '\0').ToCharArray();
                                                 Marshal.Copy(ss, 0, request.pBuf, LimitToStringBuffer(ss.Length * 2) / 2);
                                             }
                                         }
@@ -1371,7 +1392,7 @@ namespace OpcClient
                                         {
                                             if (i == request.arrayStartIdx0)
                                             {
-                                                char[] ss = aString[i].ToCharArray();
+                                                char[] ss = (aString[i] + '\0').ToCharArray();
                                                 Marshal.Copy(ss, 0, request.pBuf, LimitToStringBuffer(ss.Length * 2) / 2);
                                             }
                                         }
@@ -1403,6 +1424,7 @@ namespace OpcClient
             catch (System.Exception e)
             {
                 Console.WriteLine(e.Message);
+                request.iStatusCode = -9999;
                 return 0;
             }
         }

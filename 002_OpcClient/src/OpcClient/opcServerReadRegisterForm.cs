@@ -292,6 +292,7 @@ namespace OpcClient
 			{
 				this.textBox_ServerName.Text = aSelect.m_sServer;
 			}
+			aSelect.Dispose();
 		}
 
 		private void opcServerReadRegisterForm_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
@@ -306,6 +307,7 @@ namespace OpcClient
 			opcServerViewWriteDelayForm aView = new opcServerViewWriteDelayForm();
 			aView.nServerPos = this.nServerPos;
 			aView.ShowDialog();		
+			aView.Dispose();
 		}
 	}
 }

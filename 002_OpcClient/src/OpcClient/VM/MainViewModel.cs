@@ -108,6 +108,6 @@ namespace OPCClient.VM
         /// <summary>
         /// The information about the client APP
         /// </summary>
-        public string version { get { return "Version: " + System.Reflection.Assembly.GetCallingAssembly().GetName().Version; } }
+        public string version { get { return "Version: " + System.Reflection.Assembly.GetEntryAssembly().GetName().Version; } }
     }
 }

@@ -119,7 +119,9 @@ namespace OPCClient.VM
         private void OnEdit(object obj)
         {
             MonitoredItemDlgVm myItemDlgVm = new MonitoredItemDlgVm(M);
-            myItemDlgVm.ShowDialog();
+            // Cancel or close returns null: nothing is applied.
+            if (myItemDlgVm.ShowDialog() == null)
+                return;
             UpdateSubscription();
             OnPropertyChanged("SamplingInterval");
             OnPropertyChanged("QueueSize");

@@ -13,8 +13,8 @@ namespace OPCClient.VM
     class PropertyVM : ViewModelBase
     {
         /// <summary>
-        /// This is the runtime type of the last successfully read value. Writes are converted to
-        /// it.
+        /// This is the runtime type of the value read for the current node, null when its read
+        /// failed. Writes are converted to it.
         /// </summary>
         Type Datatype;
         Session s;
@@ -46,7 +46,17 @@ namespace OPCClient.VM
         {
             // Value is a string and is converted to the read type using the current culture. For
             // example, "2.5" read under a culture that uses a decimal comma is not parsed as 2.5.
-            object v = Convert.ChangeType(Value, Datatype);
+            // Text that does not convert, or a node whose read failed, is shown as an error.
+            object v;
+            try
+            {
+                v = Convert.ChangeType(Value, Datatype);
+            }
+            catch (Exception e)
+            {
+                System.Windows.MessageBox.Show(e.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             // Each bad status code returned by the write is shown on its own.
             foreach (var sc in OPCConnector.WriteValue(s, (NodeId)Ref.NodeId, v))
             {
@@ -66,8 +76,8 @@ namespace OPCClient.VM
         {
             this.Ref = t;
             this.s = s;
-            // Any read failure, including a null value, resets the display and sets Status to
-            // "Bad". Datatype keeps its previous value.
+            // Any read failure, including a null value, resets the display and Datatype and sets
+            // Status to "Bad".
             try
             {
                 var d = OPCConnector.ReadValue(s, (NodeId)Ref.NodeId);
@@ -80,6 +90,7 @@ namespace OPCClient.VM
             }
             catch (Exception)
             {
+                Datatype = null;
                 ServerTimeStamp = "";
                 SourceTimeStamp = "";
                 Status = "Bad";

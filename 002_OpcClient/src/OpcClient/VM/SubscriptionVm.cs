@@ -70,11 +70,12 @@ namespace OPCClient.VM
 
         void StopFileWriting(object obj)
         {
-            // recording is cleared before the writer closes, so later notifications skip writing.
+            // recording is cleared before the writer closes, and rows are written under the
+            // writer's lock only while recording, so later notifications skip writing.
             BtnStop.enabled = recording = false;
             BtnStart.enabled = true;
             // The temp file must be closed before it can be moved.
-            sw.Close();
+            lock (sw) sw.Close();
 
             // If the dialog is cancelled, temp.csv stays behind and is overwritten at the next
             // start.
@@ -141,7 +142,7 @@ namespace OPCClient.VM
                 // Before creation only the field is stored, and NewSubscription applies it. After
                 // creation, the subscription is removed, re-added and created again with the new
                 // interval.
-                if (subscription.Created)
+                if (subscription != null && subscription.Created)
                 {
                     session.RemoveSubscription(subscription);
                     subscription.PublishingInterval = value;
@@ -180,7 +181,7 @@ namespace OPCClient.VM
                 ms.DeleteFromSubscription += OnDeleteItem;
                 ms.UpdateSubscription += OnUpdate;
                 // ClientHandle is the key that routes notifications to this series.
-                dic.Add(mi.ClientHandle, ms);                
+                lock (dic) dic.Add(mi.ClientHandle, ms);
                 subscription.AddItem(mi);
                 // Sends pending additions to the server. Exceptions from any step here end in the
                 // error message.
@@ -203,8 +204,11 @@ namespace OPCClient.VM
         void OnDeleteItem(MySeries s)
         {
             // The item is removed from the map first, so late notifications for it are ignored.
-            // Later series move down one column.
-            dic.Remove(s.M.ClientHandle);
+            // Later series move down one column, and so do their last values.
+            lock (dic) dic.Remove(s.M.ClientHandle);
+            int ind = DisplayVM.Series.IndexOf(s);
+            Array.Copy(OldYValues, ind + 1, OldYValues, ind, OldYValues.Length - ind - 1);
+            OldYValues[OldYValues.Length - 1] = null;
             subscription.RemoveItem(s.M);
             DisplayVM.RemoveSeries(s);
             subscription.ApplyChanges();
@@ -342,6 +346,7 @@ namespace OPCClient.VM
         List<ValueCollection> CreateValueList(NotificationEventArgs e)
         {
             List<ValueCollection> vc = new List<ValueCollection>();
+            lock (dic)
             foreach (var item in e.NotificationMessage.GetDataChanges(true))
             {
                 if (dic.TryGetValue(item.ClientHandle, out MySeries t))
@@ -366,8 +371,8 @@ namespace OPCClient.VM
         #region File writing
         void WriteLine(DateTime timestamp, object[] values)
         {
-            // "hh" is the 12-hour clock with no AM/PM, so 13:05:02.5 is written as 01:05:02.500.
-            string outval = timestamp.ToString("hh:mm:ss.fff") + ";";
+            // "HH" is the 24-hour clock, so 13:05:02.5 is written as 13:05:02.500.
+            string outval = timestamp.ToString("HH:mm:ss.fff") + ";";
             foreach (var item in values)
             {
                 if (item == null)
@@ -381,7 +386,9 @@ namespace OPCClient.VM
                     outval += $"{item.ToString().Replace(',', '.')};";
                 }
             }
-            sw.WriteLine(outval);
+            lock (sw)
+                if (recording)
+                    sw.WriteLine(outval);
         }
         #endregion File writing
     }
