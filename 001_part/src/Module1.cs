@@ -31,6 +31,7 @@ internal class Module1
 		Bitmap bitmap = SvgDocument.Open(fileName).Draw();
 		Cursor.Current = Cursors.Default;
 		IntPtr hbitmap = bitmap.GetHbitmap();
+		bitmap.Dispose();
 		// The handle is truncated to 32 bits, so this only works in a 32-bit process. The caller
 		// owns the GDI bitmap and must delete it.
 		return (int)hbitmap.ToPointer();
@@ -41,6 +42,7 @@ internal class Module1
 		SvgDocument svgDocument = GetSvgDocument(memAddr, size);
 		Bitmap bitmap = svgDocument.Draw();
 		IntPtr hbitmap = bitmap.GetHbitmap();
+		bitmap.Dispose();
 		return (int)hbitmap.ToPointer();
 	}
 
@@ -52,6 +54,7 @@ internal class Module1
 		SvgDocument svgDocument = GetSvgDocument(svgData, size);
 		Bitmap bitmap = svgDocument.Draw();
 		IntPtr hbitmap = bitmap.GetHbitmap();
+		bitmap.Dispose();
 		return (int)hbitmap.ToPointer();
 	}
 
@@ -92,6 +95,7 @@ internal class Module1
 		SvgDocument colorChangedDocument = SvgDocX.GetColorChangedDocument();
 		Bitmap bitmap = colorChangedDocument.Draw();
 		IntPtr hbitmap = bitmap.GetHbitmap();
+		bitmap.Dispose();
 		return (int)hbitmap.ToPointer();
 	}
 
@@ -100,6 +104,7 @@ internal class Module1
 		SvgDocument colorChangedDocument = SvgDocX.GetColorChangedDocument();
 		Bitmap bitmap = colorChangedDocument.Draw();
 		IntPtr hbitmap = bitmap.GetHbitmap();
+		bitmap.Dispose();
 		return (int)hbitmap.ToPointer();
 	}
 }

@@ -198,7 +198,7 @@ namespace Svg
                 foreach (var comp in allLoadedComps)
                 {
                     foundAnyGroup = true;
-                    var allElms = comp.XPathSelectElements("//*[@style]");
+                    var allElms = comp.XPathSelectElements("//*[local-name()='stop'][@style]");
                     foreach (var elm in allElms)
                     {
                         ChangeColorForGradients(ref returnValue, groupData, elm);
@@ -259,9 +259,9 @@ namespace Svg
                 if (!style.Attribute("style").Value.Contains("none"))
                 {
                     string colourHexA = ProcessStyleValue(style.Attribute("style").Value);
-                    // Replaces the leading '#' with "#FF" so the converter reads an opaque ARGB
-                    // value. For example, #336699 becomes #FF336699.
-                    string colourHex = "#FF" + colourHexA.Substring(1, colourHexA.Length - 1);
+                    // The converter reads #RGB, #RRGGBB, #AARRGGBB and colour names; #336699 reads
+                    // as the opaque #FF336699.
+                    string colourHex = colourHexA;
                     Color modifiedColor;
 
 
@@ -289,25 +289,24 @@ namespace Svg
         {
             if (style.Attribute("style") != null)
             {
-                // This reads the text after the first colon, so the style is expected to be a
-                // single "stop-color:#RRGGBB" pair.
-                string colourHexA = style.Attribute("style").Value.Split(':')[1];
-                string colourHex = "#FF" + colourHexA.Substring(1, colourHexA.Length - 1);
+                // This reads the value of the first property, so the style is expected to start
+                // with "stop-color:".
+                string colourHexA = ProcessStyleValue(style.Attribute("style").Value);
+                string colourHex = colourHexA;
                 Color modifiedColor;
                 if (groupData.ColorType == 1)
                     modifiedColor = GetInterpolatedColor((Color)ColorConverter.ConvertFromString(colourHex), WinColorToMediaColor(groupData.CustumColor), 1000);
                 else
                     modifiedColor = GrayscaleToColorGradient((Color)ColorConverter.ConvertFromString(colourHex), WinColorToMediaColor(groupData.CustumColor));
-                // The rewritten style holds only stop-color, so any other properties in the stop's
-                // style are dropped.
-                style.Attribute("style").Value = "stop-color:" + modifiedColor.ToString().ToUpper().Remove(1, 2);
+                // Only the colour is replaced; other properties in the stop's style stay.
+                style.Attribute("style").Value = ApplyStyleColor(style.Attribute("style").Value, modifiedColor.ToString().ToUpper().Remove(1, 2));
                 returnValue = true;
             }
         }
 
         static void ChangeColorForElements(ref bool returnValue, svgGroup groupData, XElement Fstyle)
         {
-            if ((Fstyle.Name.LocalName != "linearGradient") || (Fstyle.Name.LocalName == "radialGradient"))
+            if ((Fstyle.Name.LocalName != "linearGradient") && (Fstyle.Name.LocalName != "radialGradient") && (Fstyle.Attribute("fill") != null))
             {
                 if (Fstyle.Attribute("fill") != null)
                 {
@@ -318,7 +317,7 @@ namespace Svg
                         if (Fstyle.Attribute("fill").Value != "none")
                         {
                             string colourHexF = Fstyle.Attribute("fill").Value;
-                            string colourHex = "#FF" + colourHexF.Substring(1, colourHexF.Length - 1);
+                            string colourHex = colourHexF;
                             Color modifiedColor;
                             if (groupData.ColorType == 1)
                                 modifiedColor = GetInterpolatedColor((Color)ColorConverter.ConvertFromString(colourHex), WinColorToMediaColor(groupData.CustumColor), 1000);
@@ -334,7 +333,7 @@ namespace Svg
             {
                 if (Fstyle.Attribute("fill") == null)
                 {
-                    if ((Fstyle.Name.LocalName != "linearGradient") || (Fstyle.Name.LocalName == "radialGradient"))
+                    if ((Fstyle.Name.LocalName != "linearGradient") && (Fstyle.Name.LocalName != "radialGradient"))
                     {
                         // An element with no fill is recoloured as if its base colour were white.
                         string colourHex= "#FFFFFF";
@@ -375,12 +374,11 @@ namespace Svg
                 c = StyleValue.Split(':')[1];
             }
             string a = string.Empty;
-            // A four-character value such as "#ABC" has its three digits appended, giving
-            // "#ABCABC".
-            if (c.Length == 4)
+            // A four-character value such as "#ABC" has each digit doubled, giving "#AABBCC".
+            if (c.Length == 4 && c[0] == '#')
             {
                 string d = c.Substring(1, 3);
-                a = c + d;
+                a = "#" + d[0] + d[0] + d[1] + d[1] + d[2] + d[2];
             }
             else
                 a = c;
