@@ -20,6 +20,7 @@ internal class Module1
 		Marshal.Copy(intPtr, array, 0, size);
 		MemoryStream stream = new MemoryStream(array, 0, size);
 		SvgDocument result = SvgDocument.Open<SvgDocument>((Stream)stream);
+		stream.Close();
 		Cursor.Current = Cursors.Default;
 		return result;
 	}

@@ -178,6 +178,7 @@ namespace Svg
             // data.
             mStream.Position = 0;
             svgDoc = SvgDocument.Open<SvgDocument>(mStream);
+            mStream.Close();
 
             return svgDoc;
         }
