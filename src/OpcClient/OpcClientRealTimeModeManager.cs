@@ -30,18 +30,18 @@ namespace OpcClient
         public void Initialize(IntPtr pOpcServerAddress, IntPtr pCaller, IntPtr pLocale, IntPtr pCallback)
         {
             m_sServerAddress = Marshal.PtrToStringUni(pOpcServerAddress);
-            InitializeLoacleString(pLocale);
+            InitializeLocaleString(pLocale);
             Connect2Server(pCaller, pCallback);
         }
 
         public void InitializeWithUserIdentity(IntPtr pOpcServerAddress, IntPtr pUsername, IntPtr pPassword, IntPtr pCaller, IntPtr pLocale, IntPtr pCallback)
         {
             m_sServerAddress = Marshal.PtrToStringUni(pOpcServerAddress);
-            string usename = Marshal.PtrToStringAnsi(pUsername);
+            string username = Marshal.PtrToStringAnsi(pUsername);
             string password = Marshal.PtrToStringAnsi(pPassword);
             
-            m_UsrId = new UserIdentity(usename, password);
-            InitializeLoacleString(pLocale);
+            m_UsrId = new UserIdentity(username, password);
+            InitializeLocaleString(pLocale);
             Connect2Server(pCaller, pCallback);
         }
 
@@ -485,13 +485,13 @@ namespace OpcClient
         #endregion
 
         #region Callback Helper
-        private void NotifyPanelExpress(IntPtr pResult, int iActionTypeType, int iStatusCode, IntPtr pCaller)
+        private void NotifyPanelExpress(IntPtr pResult, int iActionType, int iStatusCode, IntPtr pCaller)
         {
             try
             {
                 if (_notifyPvCallBack != null)
                 {
-                    _notifyPvCallBack(pResult, iActionTypeType, iStatusCode, pCaller);
+                    _notifyPvCallBack(pResult, iActionType, iStatusCode, pCaller);
                 }
             }
             catch (System.Exception e)
@@ -518,7 +518,7 @@ namespace OpcClient
 
         private ulong Int64ToUInt64(Int64 value) { return Convert.ToUInt64(value); }
 
-        private void InitializeLoacleString(IntPtr pLocale)
+        private void InitializeLocaleString(IntPtr pLocale)
         {
             if (pLocale != System.IntPtr.Zero)
             {
@@ -1088,13 +1088,13 @@ namespace OpcClient
                             if (objValue2Write.GetType() == typeof(Matrix))
                             {
                                 Matrix obj = (Matrix)objValue2Write;
-                                byte[] ushortvalue = obj.Elements as byte[];
-                                Marshal.Copy(ushortvalue, iStartingIdx, request.pBuf, iNumOfElement);
+                                byte[] sbytevalue = obj.Elements as byte[];
+                                Marshal.Copy(sbytevalue, iStartingIdx, request.pBuf, iNumOfElement);
                             }
                             else
                             {
-                                byte[] ushortvalue = objValue2Write as byte[];
-                                Marshal.Copy(ushortvalue, iStartingIdx, request.pBuf, iNumOfElement);
+                                byte[] sbytevalue = objValue2Write as byte[];
+                                Marshal.Copy(sbytevalue, iStartingIdx, request.pBuf, iNumOfElement);
                             }
                         }
                         return 1;

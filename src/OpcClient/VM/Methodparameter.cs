@@ -87,7 +87,7 @@ namespace OPCClient.VM
             var sp = item.Split('|');
             Name = sp[0];
             // The type is set before Value, so the initial 0 is converted to that type.
-            datatype = GeDataType(sp[1]);
+            datatype = GetDataType(sp[1]);
             Value = 0;
             List<Type> l = new List<Type>();
             l.Add(typeof(float));
@@ -101,7 +101,7 @@ namespace OPCClient.VM
             dataTypes = l;
         }
 
-        Type GeDataType(string v)
+        Type GetDataType(string v)
         {
             // The id is the text after the first '='. With no '=', the whole text is parsed, and
             // non-numeric text throws.
