@@ -595,7 +595,6 @@ namespace OpcClient
                     objValue2Write = valueReadBack.Value;
                     TypeInfo valueTypeInfo = TypeInfo.Construct(objValue2Write);
                     builtInType = valueTypeInfo.BuiltInType;
-                    int ival = valueTypeInfo.ValueRank;
                 }
                 else
                 {
@@ -1237,7 +1236,7 @@ namespace OpcClient
                         if (!isNonScalarRequest)
                         {
                             Int64 itValue = Convert.ToInt64(objValue2Write);
-                            Marshal.WriteInt64(request.pBuf, (Int64)itValue);
+                            Marshal.WriteInt64(request.pBuf, itValue);
                         }
                         else
                         {

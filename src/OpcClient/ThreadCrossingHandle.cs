@@ -1,4 +1,3 @@
-using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -361,8 +360,6 @@ namespace OpcClient
         {
             rtb.Invoke(new MethodInvoker(delegate
             {
-                int iEndPosition = rtb.Text.Length;
-                int iSelectedLength = rtb.SelectedText.Length;
                 // Applies only to the current selection, so callers select the range first, for
                 // example with SetRichTextSelect.
                 rtb.SelectionBackColor = color;

@@ -148,8 +148,7 @@ namespace Svg
                 // out as svgGroup.
                 Marshal.Copy(groupData, bytesData, 0, sizeOfStructure);
                 Marshal.Copy(bytesData, 0, groupBufPtr, sizeOfStructure);
-                object obj = Marshal.PtrToStructure(groupBufPtr, typeof(svgGroup));
-                svgGroup groupInfo = (svgGroup)obj;
+                svgGroup groupInfo = (svgGroup)Marshal.PtrToStructure(groupBufPtr, typeof(svgGroup));
                 ChangeColour(groupInfo);
             }
             finally
@@ -259,10 +258,9 @@ namespace Svg
                 // Styles containing "none" anywhere are left untouched.
                 if (!style.Attribute("style").Value.Contains("none"))
                 {
-                    string colourHexA = ProcessStyleValue(style.Attribute("style").Value);
                     // The converter reads #RGB, #RRGGBB, #AARRGGBB and colour names; #336699 reads
                     // as the opaque #FF336699.
-                    string colourHex = colourHexA;
+                    string colourHex = ProcessStyleValue(style.Attribute("style").Value);
                     Color modifiedColor;
 
 
@@ -292,8 +290,7 @@ namespace Svg
             {
                 // This reads the value of the first property, so the style is expected to start
                 // with "stop-color:".
-                string colourHexA = ProcessStyleValue(style.Attribute("style").Value);
-                string colourHex = colourHexA;
+                string colourHex = ProcessStyleValue(style.Attribute("style").Value);
                 Color modifiedColor;
                 if (groupData.ColorType == 1)
                     modifiedColor = GetInterpolatedColor((Color)ColorConverter.ConvertFromString(colourHex), WinColorToMediaColor(groupData.CustumColor), 1000);
@@ -317,8 +314,7 @@ namespace Svg
                     {
                         if (Fstyle.Attribute("fill").Value != "none")
                         {
-                            string colourHexF = Fstyle.Attribute("fill").Value;
-                            string colourHex = colourHexF;
+                            string colourHex = Fstyle.Attribute("fill").Value;
                             Color modifiedColor;
                             if (groupData.ColorType == 1)
                                 modifiedColor = GetInterpolatedColor((Color)ColorConverter.ConvertFromString(colourHex), WinColorToMediaColor(groupData.CustumColor), 1000);
@@ -408,14 +404,14 @@ namespace Svg
                     // Darker greys blend from black toward the target. For example, an average of
                     // 64 gives 500, halfway from black to the target, while 128 gives the target
                     // itself.
-                    fraction = ((double)grayScaleIntensity / (double)128) * 1000;
+                    fraction = ((double)grayScaleIntensity / 128) * 1000;
                     return GetInterpolatedColor(Colors.Black, targetColor, (int)fraction);
                 }
                 else
                 {
                     // Lighter greys blend from the target toward white. For example, an average of
                     // 192 gives 500, halfway from the target to white.
-                    fraction = ((double)(grayScaleIntensity - 128) / (double)128) * 1000;
+                    fraction = ((double)(grayScaleIntensity - 128) / 128) * 1000;
                     return GetInterpolatedColor(targetColor, Colors.White, (int)fraction);
                 }
             }
@@ -465,7 +461,7 @@ namespace Svg
             byte greenPix = (byte)(startColor.G + (mills * (endColor.G - startColor.G) / 1000));
             byte bluPix = (byte)(startColor.B + (mills * (endColor.B - startColor.B) / 1000));
 
-            return System.Windows.Media.Color.FromArgb((byte)255, redPix, greenPix, bluPix);
+            return System.Windows.Media.Color.FromArgb(255, redPix, greenPix, bluPix);
         }
 
         /// <summary>
@@ -480,8 +476,7 @@ namespace Svg
             int nR = nColorRef & 0xFF;
             int nG = (nColorRef >> 8) & 0xFF;
             int nB = (nColorRef >> 16) & 0xFF;
-            Color org = System.Windows.Media.Color.FromRgb((byte)nR, (byte)nG, (byte)nB);
-            return org;
+            return System.Windows.Media.Color.FromRgb((byte)nR, (byte)nG, (byte)nB);
         }
 
         /// <summary>

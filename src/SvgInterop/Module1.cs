@@ -16,10 +16,9 @@ internal class Module1
 	{
 		Cursor.Current = Cursors.WaitCursor;
 		byte[] array = new byte[size];
-		IntPtr intPtr = new IntPtr(dataAddr);
-		Marshal.Copy(intPtr, array, 0, size);
+		Marshal.Copy(new IntPtr(dataAddr), array, 0, size);
 		MemoryStream stream = new MemoryStream(array, 0, size);
-		SvgDocument result = SvgDocument.Open<SvgDocument>((Stream)stream);
+		SvgDocument result = SvgDocument.Open<SvgDocument>(stream);
 		stream.Close();
 		Cursor.Current = Cursors.Default;
 		return result;
@@ -62,13 +61,12 @@ internal class Module1
 	internal static int svgLoadXDocument(int dataAddr, int size)
 	{
 		byte[] array = new byte[size];
-		IntPtr src = new IntPtr(dataAddr);
-		Marshal.Copy(src, array, 0, size);
+		Marshal.Copy(new IntPtr(dataAddr), array, 0, size);
 		MemoryStream stream = new MemoryStream(array, 0, size);
 		// A new SvgDocX replaces the previous one, so group calls after this refer to the latest
 		// loaded document.
 		Globals.svgDocX = new SvgDocX();
-		SvgDocX.LoadXDoc((Stream)stream);
+		SvgDocX.LoadXDoc(stream);
 		stream.Close();
 		return 0;
 	}
@@ -80,15 +78,13 @@ internal class Module1
 
 	internal static void svgGetGroupData(int desBuffer, int index, int size)
 	{
-		IntPtr pData = new IntPtr(desBuffer);
 		// size is the number of bytes the caller's buffer can take at desBuffer.
-		SvgDocX.GetGroupData(pData, index, size);
+		SvgDocX.GetGroupData(new IntPtr(desBuffer), index, size);
 	}
 
 	internal static void svgChangeGroupColor(int groupData)
 	{
-		IntPtr pData = new IntPtr(groupData);
-		SvgDocX.ChangeGroupColor(pData);
+		SvgDocX.ChangeGroupColor(new IntPtr(groupData));
 	}
 
 	internal unsafe static int svgLoadColorChangedBmp()

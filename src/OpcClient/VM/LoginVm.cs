@@ -73,7 +73,7 @@ namespace OPCClient.VM
         /// <param name="obj">The address of the ClipX</param>
         void OnOpenWebsite(object obj)
         {
-            var p = Process.Start(string.Format("http://{0}", obj.ToString()));
+            Process.Start(string.Format("http://{0}", obj.ToString()));
         }
 
         #region OPC specific

@@ -116,11 +116,9 @@ namespace OPCClient.VM
             // The header is "Time;" followed by each series name. For example, series A and B give
             // "Time;A;B;".
             string cap = "Time;";
-            int count = 0;
             foreach (var item in DisplayVM.Series)
             {
                 cap += $"{item.Name};";
-                count++;
             }
             sw.WriteLine(cap);
             BtnStop.enabled = recording = true;
